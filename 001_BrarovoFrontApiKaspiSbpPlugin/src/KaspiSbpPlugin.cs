@@ -1,6 +1,5 @@
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Attributes;
-using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
@@ -9,7 +8,8 @@ using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.UI;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Editors;
-using Brarovo.Front.Api.Extensions;
+using Brarovo.Front.Api.KaspiQrPlugin;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -31,7 +31,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
         private Timer timer;
 
         public static ListStorage<SbpData> Storage { get; set; }
-        private static KaspiSbpPaymentProcessor paymentProcessor;
+        private static KaspiQrPaymentProcessor paymentProcessor;
 
         /// <summary>
         /// Looked up on every access, so it reflects the currently active payment types and is null
@@ -182,7 +182,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
 
                 // Starts the refund for the whole processed sum, then waits up to 3 seconds for
                 // the entry to turn CANCELED and expose the refund QR token.
-                paymentProcessor.BasicReturn(order.ProcessedPaymentsSum, order.Id);
+                KaspiQrPaymentProcessor.BasicReturn(order.ProcessedPaymentsSum, order.Id);
 
                 var stopwatch = new Stopwatch();
                 stopwatch.Start();
@@ -211,9 +211,10 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
             // The first tick fires immediately; later ticks are paced by the interval setting.
             timer = new Timer(state_callback, null, TimeSpan.FromSeconds(0), Properties.Settings.Default.interval);
 
-            paymentProcessor = new KaspiSbpPaymentProcessor();
+            paymentProcessor = new KaspiQrPaymentProcessor();
             subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor));
-            Helper.Hide();
+            subscriptions.Push(PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor()));
+            KaspiQrPlugin.Helper.Hide();
 
             InitializeUiDispatcher();
 
@@ -356,6 +357,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                                     data.SbpStatus = SbpStatus.Processed;
                                     data.state = state;
                                     Storage.Save();
+                                    SaveExternalData(data.orderId, data.response);
 
                                     PluginContext.Operations.PayOrder(PluginContext.Operations.GetOrderById(data.orderId), true, PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
                                     PluginContext.Operations.AddNotificationMessage($"Заказ {order.Number} оплачен", paymentProcessor.PaymentSystemName);
@@ -429,7 +431,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     Storage.Save();
                 }
 
-                Helper.Hide();
+                KaspiQrPlugin.Helper.Hide();
             }
             catch (Exception ex)
             {
@@ -499,7 +501,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     }
                     doc.Add(after_qr);
 
-                    Helper.Show(qr.Data.QrToken, p, qr.Data.PaymentMethods);
+                    KaspiQrPlugin.Helper.Show(qr.Data.QrToken, p, qr.Data.PaymentMethods);
                     // The stored sum is what is left unpaid, which can differ from the amount p
                     // the QR was created for.
                     Storage.AddData(new SbpData { orderId = orderId, response = qr, sum = (o.ResultSum - o.ProcessedPaymentsSum) });
@@ -542,6 +544,28 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                 sum -= pay.Sum;
             }
             return sum;
+        }
+
+        /// <summary>
+        /// Refund of a past shift's order: the Kaspi data kept with the order in the front stands
+        /// in for the local record that the shift close purged.
+        /// </summary>
+        public static void ReturnPastOrder(Guid pastOrderId, decimal sum)
+        {
+            var order = PluginContext.Operations.GetOrderById(pastOrderId);
+            var externalData = PluginContext.Operations.TryGetOrderExternalDataByKey(order, KaspiQrPaymentProcessor.paymentSystemKey);
+            var root = externalData == null ? null : JsonConvert.DeserializeObject<SbpExternalDataRoot>(externalData);
+            KaspiQrPaymentProcessor.ReturnPaymentsFromClosedSessions(sum, pastOrderId, root);
+        }
+
+        /// <summary>
+        /// Keeps the confirmed payment's QR with the order in the front, for ReturnPastOrder.
+        /// </summary>
+        internal static void SaveExternalData(Guid orderId, QrResponse qr)
+        {
+            var root = new SbpExternalDataRoot { Data = new SbpExternalData { Qr = qr } };
+            PluginContext.Operations.AddOrderExternalData(KaspiQrPaymentProcessor.paymentSystemKey, JsonConvert.SerializeObject(root), false,
+                PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
             return JsonConvert.DeserializeObject<BaseResponse>(res);
         }
 
-        public static CancelResponse GetReturnQr(Guid id)
+        public static CancelResponse GetReturnQr(Guid id, bool isFromCloseSession = false)
         {
             PluginContext.Log.Info($"Return request for orderId {id}");
             var data = KaspiSbpPlugin.Storage.GetData(id);
@@ -38,8 +38,8 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
             }
 
             // An order whose payment state was never polled is closed as a generation error
-            // instead of requesting a return.
-            if (data.state == null)
+            // instead of requesting a return, unless it was rebuilt for a closed session's refund.
+            if (data.state == null && !isFromCloseSession)
             {
                 PluginContext.Log.Info($"orderId {id} state null, update status {OrderStatusEnum.CANCELED}");
                 data.status = OrderStatusEnum.CANCELED;

@@ -199,6 +199,19 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
         public int QrCodeScanWaitTimeout { set; get; }
     }
 
+    /// <summary>
+    /// The Kaspi data kept with an order in the front: { "Data": { "Qr": QrResponse } }.
+    /// </summary>
+    public class SbpExternalDataRoot
+    {
+        public SbpExternalData Data { set; get; }
+    }
+
+    public class SbpExternalData
+    {
+        public QrResponse Qr { set; get; }
+    }
+
     public class DeviceRegisterRequest
     {
         public string DeviceId { set; get; }

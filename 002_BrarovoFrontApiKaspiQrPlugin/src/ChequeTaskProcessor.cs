@@ -11,6 +11,8 @@ using System.Linq;
 
 namespace Brarovo.Front.Api.KaspiQrPlugin
 {
+    using KaspiQrPlugin = Brarovo.Front.Api.KaspiSbpPlugin.KaspiSbpPlugin;
+
     /// <summary>
     /// Only BeforeDoChequeAction does work: it refunds the QR payment when a cheque belongs to a
     /// past order. The other hooks are intentionally empty.

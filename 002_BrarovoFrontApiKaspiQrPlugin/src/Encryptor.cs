@@ -1,3 +1,5 @@
+using Brarovo.Front.Api.KaspiSbpPlugin;
+
 namespace Brarovo.Front.Api.KaspiQrPlugin
 {
     /// <summary>

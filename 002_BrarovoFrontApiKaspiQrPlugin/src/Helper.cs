@@ -5,7 +5,8 @@ using System.Drawing.Imaging;
 
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.KaspiQrPlugin.Logger;
-using Brarovo.Front.Api.KaspiQrPlugin.Properties;
+using Brarovo.Front.Api.KaspiSbpPlugin;
+using Brarovo.Front.Api.KaspiSbpPlugin.Properties;
 using QRCoder;
 
 namespace Brarovo.Front.Api.KaspiQrPlugin
@@ -70,7 +71,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         /// <summary>
         /// Показать QR-код
         /// </summary>
-        public static void Show(string qr, decimal sum, string[] paymentMethods)
+        public static void Show(string qr, decimal sum, string[] paymentMethods = null)
         {
             try
             {

@@ -3,17 +3,17 @@ using System.Threading;
 using System.Collections.Generic;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Cheques;
-using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Exceptions;
-using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.KaspiQrPlugin.Helpers;
 using Brarovo.Front.Api.KaspiQrPlugin.Logger;
-using Brarovo.Front.Api.KaspiQrPlugin.Properties;
+using Brarovo.Front.Api.KaspiSbpPlugin;
+using Brarovo.Front.Api.KaspiSbpPlugin.Properties;
+using static Brarovo.Front.Api.KaspiSbpPlugin.KaspiSbpPlugin;
 using Brarovo.Front.Api.UI;
 using System.Xml.Linq;
 using System.Windows;
@@ -159,7 +159,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                         {
                             found_data = null;
                         }
-                        else if (found_data.status == OrderStatusEnum.IDLE || found_data.status == OrderStatusEnum.PAID)
+                        else if (found_data.status == OrderStatusEnum.NEW || found_data.status == OrderStatusEnum.PAID)
                         {
                             // A sum mismatch means the stored QR belongs to a different amount. It
                             // is marked CANCELED so that it is never reused, and a fresh QR is
@@ -289,6 +289,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                     found_data.SbpStatus = SbpStatus.Processed;
                     found_data.state = state;
                     Storage.Save();
+                    SaveExternalData(order.Id, response);
                     return;
                 }
                 _logger.InfoOrder($"Update local status {OrderStatusEnum.CANCELED}. Operation canceled", order, nameof(Pay));

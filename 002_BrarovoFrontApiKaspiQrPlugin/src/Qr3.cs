@@ -1,4 +1,5 @@
 using Brarovo.Front.Api.KaspiQrPlugin.Logger;
+using Properties = Brarovo.Front.Api.KaspiSbpPlugin.Properties;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;

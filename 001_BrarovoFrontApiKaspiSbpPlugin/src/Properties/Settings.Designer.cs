@@ -219,5 +219,14 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin.Properties {
                 return ((string)(this["customer_qr_type"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool Lite_Access_Enable {
+            get {
+                return ((bool)(this["Lite_Access_Enable"]));
+            }
+        }
     }
 }
