@@ -114,7 +114,7 @@ namespace Brarovo.Front.Api.Data.Kitchen
 
 namespace Brarovo.Front.Api.Data.Organization
 {
-    public interface IPointOfSale { Guid Id { get; } }
+    public interface IPointOfSale { }
     public interface ITerminal { Guid Id { get; } }
 }
 
@@ -164,8 +164,8 @@ namespace Brarovo.Front.Api.Data.Print
 
 namespace Brarovo.Front.Api.Data.Security
 {
-    public interface IUser { Guid Id { get; } string Name { get; } }
-    public interface ICredentials { IUser User { get; } }
+    public interface IUser { }
+    public interface ICredentials { }
 }
 
 namespace Brarovo.Front.Api.Data.View
@@ -181,7 +181,7 @@ namespace Brarovo.Front.Api.Data.View
 
 namespace Brarovo.Front.Api.Data.Device
 {
-    public interface ICashRegisterInfo { Guid Id { get; } }
+    public interface ICashRegisterInfo { }
     public class CashRegisterChequeExtensions { public Guid? PastOrderId { get; set; } }
 }
 
@@ -240,8 +240,7 @@ namespace Brarovo.Front.Api.Exceptions
     public class PaymentActionFailedException : Exception
     {
         public PaymentActionFailedException(string message) : this(message, false) { }
-        public PaymentActionFailedException(string message, bool canRetry) : base(message) { CanRetry = canRetry; }
-        public bool CanRetry { get; }
+        public PaymentActionFailedException(string message, bool canRetry) : base(message) { }
     }
 
     public class PaymentActionCancelledException : Exception

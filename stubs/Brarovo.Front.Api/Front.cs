@@ -80,7 +80,6 @@ namespace Brarovo.Front.Api
         public Guid Id { get; } = Guid.NewGuid();
         public string Name { get; set; }
         public string PaymentSystemKey { get; set; }
-        public IUser User => this;
     }
 
     sealed class PaymentItem : IPaymentItem
