@@ -1,4 +1,5 @@
 using Brarovo.Front.Api.KaspiSbpPlugin.Properties;
+using System;
 using System.IO.Ports;
 using System.Threading;
 using System.Threading.Tasks;
@@ -21,12 +22,20 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
             sp.BaudRate = 2400;
             sp.Open();
             // Background loop that logs every line the display sends. ReadLine blocks until a
-            // newline arrives.
+            // newline arrives. A failed read is logged and reading goes on after a pause.
             Task.Run(async () => {
 
                 while (true)
                 {
-                    PluginContext.Log.Info("Com read: " + sp.ReadLine());
+                    try
+                    {
+                        PluginContext.Log.Info("Com read: " + sp.ReadLine());
+                    }
+                    catch (Exception e)
+                    {
+                        PluginContext.Log.Error(e.ToString());
+                        Thread.Sleep(1000);
+                    }
                 }
             });
         }
@@ -45,9 +54,9 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
 
         void Send(string command)
         {
-            // Waits until the reader loop has consumed pending incoming bytes before writing a
-            // command.
-            while (sp.BytesToRead > 0)
+            // Waits up to a second for the reader loop to consume pending incoming bytes before
+            // writing a command.
+            for (int i = 0; i < 10 && sp.BytesToRead > 0; i++)
             {
                 Thread.Sleep(100);
             }

@@ -82,6 +82,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
 
                         var thisCoolBitmap = qrCd.GetGraphic(30, Color.Black, Color.White, qrBitmap, 20, 30, false);
                         thisCoolBitmap.Save(qrBitmapStream, ImageFormat.Png);
+                        thisCoolBitmap.Dispose();
 
                         var byteImage = qrBitmapStream.ToArray();
                         CustomerQr.Show(Settings.Default.before_qr_text, sum, byteImage, paymentMethods);
@@ -94,6 +95,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     finally
                     {
                         logo?.Close();
+                        qrBitmap?.Dispose();
                     }
 
                     try
@@ -104,6 +106,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                         var secondBitmap = qrCd.GetGraphic(20, Color.Black, Color.White, false);
                         var secondBitmapStream = new MemoryStream();
                         secondBitmap.Save(secondBitmapStream, ImageFormat.Gif);
+                        secondBitmap.Dispose();
 
                         var byteImage = secondBitmapStream.ToArray();
                         CustomerQr.Show(Settings.Default.before_qr_text, sum, byteImage, paymentMethods);

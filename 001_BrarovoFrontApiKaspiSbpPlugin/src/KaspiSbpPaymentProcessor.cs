@@ -248,7 +248,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                         QrPaymentId = qr.Data.QrPaymentId
                     });
 
-                    if (state != null)
+                    if (state?.Data != null)
                     {
                         // Server-side errors keep the loop polling. Only a non-server error, or
                         // Processed, ends it here.
@@ -290,7 +290,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
 
                 // Every exit other than Processed marks the record CANCELED and fails the payment.
                 // This includes timeout, cancel and error.
-                if (state.Data.Status == QrState.Processed)
+                if (state?.Data?.Status == QrState.Processed)
                 {
                     data.status = OrderStatusEnum.PAID;
                     data.SbpStatus = SbpStatus.Processed;
@@ -304,7 +304,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     data.SbpStatus = SbpStatus.Error;
                     data.state = state;
                     Storage.Save();
-                    throw new PaymentActionFailedException("Операция отменена. " + state.GetErrorDescription(), false);
+                    throw new PaymentActionFailedException("Операция отменена. " + state?.GetErrorDescription(), false);
                 }
             }
             catch (PaymentActionFailedException ex)
@@ -371,10 +371,11 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                 var returnResponse = checkStatus && data?.returnResponse != null ? data.returnResponse : SBP.GetReturnQr(orderId.Value);
                 if (data != null)
                 {
+                    // The scan budget restarts with a new return QR; a reused one keeps its count.
+                    if (data.returnResponse != returnResponse)
+                        data.requestsCount = 0;
                     data.returnResponse = returnResponse;
                     data.SbpReturnStatus = SbpReturnStatus.QrTokenCreated;
-                    // The scan budget restarts even when a stored return QR is reused.
-                    data.requestsCount = 0;
                 }
                 if (returnResponse != null)
                 {
@@ -448,7 +449,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                         // A stored record for the order is required from this point on.
                         data.returnState = state;
 
-                        if (state != null)
+                        if (state?.Data != null)
                         {
                             if (state.Data.Status == QrReturnState.CustomerIdentityObtained)
                             {
@@ -484,11 +485,11 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     }
                     // In check mode, anything short of CustomerIdentityObtained returns quietly. A
                     // later check can then resume with the stored return QR.
-                    if (state.Data.Status != QrReturnState.CustomerIdentityObtained && checkStatus)
+                    if (state?.Data?.Status != QrReturnState.CustomerIdentityObtained && checkStatus)
                     {
                         return;
                     }
-                    else if (state.Data.Status == QrReturnState.CustomerIdentityObtained)
+                    else if (state?.Data?.Status == QrReturnState.CustomerIdentityObtained)
                     {
                         data.SbpReturnStatus = SbpReturnStatus.CustomerIdentityObtained;
                         var operations = SBP.GetOperations(new OperationsRequest()
@@ -536,7 +537,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                         if (returnPaymentResponse.IsSuccess)
                         {
                             data.SbpReturnStatus = SbpReturnStatus.Completed;
-                            PluginContext.Operations.AddNotificationMessage($"Возврат на сумму {return_sum} успешно проведен", PaymentSystemName);
+                            PluginContext.Operations.AddNotificationMessage($"Возврат на сумму {sum} успешно проведен", PaymentSystemName);
                         }
                         else
                         {
@@ -547,11 +548,11 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     else
                     {
                         data.SbpReturnStatus = SbpReturnStatus.Error;
-                        throw new PaymentActionFailedException("Операция отменена. " + state.GetErrorDescription(), false);
+                        throw new PaymentActionFailedException("Операция отменена. " + state?.GetErrorDescription(), false);
                     }
                     PluginContext.Log.Info($"orderId {orderId} update status {OrderStatusEnum.CANCELED}");
                     data.status = OrderStatusEnum.CANCELED;
-                    data.SbpReturnStatus = SbpReturnStatus.Error;
+                    data.SbpReturnStatus = SbpReturnStatus.Completed;
                     Storage.Save();
                 }
             }
@@ -573,6 +574,10 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                 }
                 PluginContext.Log.Error(ex.ToString());
                 throw new PaymentActionFailedException(ex.Message, false);
+            }
+            finally
+            {
+                Helper.Hide();
             }
         }
 

@@ -29,6 +29,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
         readonly Stack<IDisposable> subscriptions;
 
         private Timer timer;
+        private static bool ownsUiDispatcher;
 
         public static ListStorage<SbpData> Storage { get; set; }
         private static KaspiQrPaymentProcessor paymentProcessor;
@@ -48,6 +49,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
 
         public void Dispose()
         {
+            timer.Dispose();
             // Subscriptions are disposed in reverse order of registration.
             while (subscriptions.Count > 0)
             {
@@ -208,10 +210,12 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                 return data?.SbpReturnStatus?.ToString() ?? SbpReturnStatus.QRPreparation.ToString();
             }));
 
-            // The first tick fires immediately; later ticks are paced by the interval setting.
-            timer = new Timer(state_callback, null, TimeSpan.FromSeconds(0), Properties.Settings.Default.interval);
-
             paymentProcessor = new KaspiQrPaymentProcessor();
+            // The first tick fires immediately; later ticks are paced by the interval setting. The
+            // timer is stored before it is started, so the first tick finds it.
+            timer = new Timer(state_callback);
+            timer.Change(TimeSpan.FromSeconds(0), Properties.Settings.Default.interval);
+
             subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor));
             subscriptions.Push(PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor()));
             KaspiQrPlugin.Helper.Hide();
@@ -254,15 +258,15 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
 
                     // An order that is gone, closed or deleted, or a bank Error state, ends
                     // polling for this entry; only the Error case with a live order warns the
-                    // cashier.
-                    if (order == null || order.Status == OrderStatus.Closed || state.Data.Status == QrState.Error || order.Status == OrderStatus.Deleted)
+                    // cashier. An answer with no data leaves the entry to the next pass.
+                    if (order == null || order.Status == OrderStatus.Closed || state?.Data?.Status == QrState.Error || order.Status == OrderStatus.Deleted)
                     {
                         PluginContext.Log.Info($"orderId {order?.Id} in status {order?.Status}. {data.orderId} update local status {OrderStatusEnum.CANCELED}");
                         data.status = OrderStatusEnum.CANCELED;
                         data.state = state;
                         data.SbpStatus = SbpStatus.Error;
                         Storage.Save();
-                        if (state.Data.Status == QrState.Error && order != null)
+                        if (state?.Data?.Status == QrState.Error && order != null)
                         {
                             PluginContext.Operations.AddErrorMessage($"Заказ {order?.Number} не закрыт (заказ отменен клиентом, или возникла ошибка во время проведения операции)", paymentProcessor.PaymentSystemName);
                         }
@@ -408,8 +412,9 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
             finally
             {
                 // Runs even on early return or exception, undoing the one-hour postponement set at
-                // the start.
-                timer.Change(Properties.Settings.Default.interval, Properties.Settings.Default.interval);
+                // the start; a timer disposed with the plug-in meanwhile stays stopped.
+                try { timer.Change(Properties.Settings.Default.interval, Properties.Settings.Default.interval); }
+                catch (ObjectDisposedException) { }
             }
         }
 
@@ -482,6 +487,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     if (data != null)
                     {
                         data.SbpStatus = SbpStatus.QRCodeGenerationError;
+                        Storage.Save();
                     }
                     return null;
                 }
@@ -502,9 +508,9 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     doc.Add(after_qr);
 
                     KaspiQrPlugin.Helper.Show(qr.Data.QrToken, p, qr.Data.PaymentMethods);
-                    // The stored sum is what is left unpaid, which can differ from the amount p
-                    // the QR was created for.
-                    Storage.AddData(new SbpData { orderId = orderId, response = qr, sum = (o.ResultSum - o.ProcessedPaymentsSum) });
+                    // The stored sum is the amount p the QR was created for, which is what the
+                    // guest pays and what the Kaspi payment is set to.
+                    Storage.AddData(new SbpData { orderId = orderId, response = qr, sum = p });
                     Storage.Save();
 
                     if (Properties.Settings.Default.print_on_receipt_printer)
@@ -618,6 +624,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                 var thread = new Thread(() =>
                 {
                     var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+                    ownsUiDispatcher = true;
                     StartupEventHandler startupHandler = null;
                     startupHandler = (s, e) =>
                     {
@@ -636,12 +643,13 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
         }
 
         /// <summary>
-        /// Shuts down whatever Application is current, including one the host created rather than
-        /// this plugin.
+        /// Shuts down the Application only when this plugin started it; one the host created is
+        /// left running.
         /// </summary>
         private static void ShutdownUiDispatcher()
         {
-            Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+            if (ownsUiDispatcher)
+                Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
 
         #endregion

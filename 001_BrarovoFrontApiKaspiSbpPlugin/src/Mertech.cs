@@ -40,7 +40,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                 arr.Add(0x02);
                 arr.Add(0xF2);
                 arr.Add(0x02);
-                arr.Add((byte) (data.Length >> 31));
+                arr.Add((byte) (data.Length >> 8));
                 arr.Add((byte) (data.Length & 0xFF));
                 arr.AddRange(data);
                 arr.Add(0x02);

@@ -4,6 +4,7 @@ using Brarovo.Front.Api.Data.Device.Results;
 using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Devices;
+using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.KaspiQrPlugin.Logger;
 using Brarovo.Front.Api.UI;
 using System;
@@ -70,10 +71,12 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
             }
             catch (Exception exception)
             {
-                // The exception is logged and not rethrown, so a failed refund does not stop the
-                // cheque action itself.
+                // The exception is logged. A refund that is not allowed lets the cheque action go
+                // on; a failed refund is shown to the cashier and stops it.
                 _logger.Error("Error while processing cheque task before check action", exception);
-                return null;
+                if (exception is PaymentActionCancelledException) return null;
+                viewManager.ShowOkPopup("Ошибка", exception.Message);
+                throw;
             }
         }
 

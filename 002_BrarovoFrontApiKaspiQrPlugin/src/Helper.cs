@@ -109,6 +109,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
 
                             Image image = qrCode.GetGraphic(30, Color.Black, Color.White, bmpIcon, 20, 30);
                             image.Save(msImage, ImageFormat.Png);
+                            image.Dispose();
 
                             CustomerQr.Show(Settings.Default.before_qr_text, sum, msImage.ToArray(), paymentMethods);
                             // On success, return so the plain fallback below is skipped.
@@ -121,6 +122,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                         finally
                         {
                             fsImageLogo?.Close();
+                            bmpIcon?.Dispose();
                         }
 
                         // This fallback runs after any failure in the logo path and builds a level
@@ -132,6 +134,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
 
                         MemoryStream ms = new MemoryStream();
                         bitmap.Save(ms, ImageFormat.Gif);
+                        bitmap.Dispose();
                         byte[] byteImage = ms.ToArray();
 
                         CustomerQr.Show(Settings.Default.before_qr_text, sum, byteImage, paymentMethods);

@@ -252,7 +252,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                 do
                 {
                     state = SBP.GetState(new StateRequest { QrPaymentId = response.Data.QrPaymentId });
-                    if (state != null)
+                    if (state?.Data != null)
                     {
                         // Processed ends the wait successfully, and a non-server error ends it as
                         // a final failure. A null state or a server error is only counted and
@@ -283,7 +283,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                 // This line is reached after a break, or after the cashier closes the wait window.
                 // Either way only Processed marks the order paid, and every other outcome is
                 // stored as CANCELED and thrown.
-                if (state.Data.Status == QrState.Processed)
+                if (state?.Data?.Status == QrState.Processed)
                 {
                     found_data.status = OrderStatusEnum.PAID;
                     found_data.SbpStatus = SbpStatus.Processed;
@@ -297,7 +297,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                 found_data.SbpStatus = SbpStatus.Error;
                 found_data.state = state;
                 Storage.Save();
-                throw new PaymentActionFailedException("Операция отменена. " + state.GetErrorDescription());
+                throw new PaymentActionFailedException("Операция отменена. " + state?.GetErrorDescription());
             }
             catch (PaymentActionFailedException ex)
             {
@@ -357,6 +357,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         /// </summary>
         public static void BasicReturn(decimal sum, Guid? orderId, IReceiptPrinter printer = null, bool checkStatus = false)
         {
+            var wait_window = default(WaitWindow);
             try
             {
                 _logger.InfoOrder($"BasicReturn on sum {sum}", orderId, nameof(BasicReturn));
@@ -372,9 +373,8 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                 var data = Storage.GetData(orderId.Value);
 
                 // A completed refund is never repeated, so calling this again after success
-                // returns without contacting the service. This line dereferences data before the
-                // null check below, so an order with no stored record fails here.
-                if (data.SbpReturnStatus == SbpReturnStatus.Completed)
+                // returns without contacting the service.
+                if (data?.SbpReturnStatus == SbpReturnStatus.Completed)
                 {
                     return;
                 }
@@ -383,19 +383,18 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                 // last state were successful. Otherwise a new return QR is requested.
                 var returnQr = ValidateOrCreateReturnQr(orderId, checkStatus, data);
 
-                // The request counter restarts with every return QR, so the scan timeout is
-                // measured from this QR.
+                // The request counter restarts with every new return QR, so the scan timeout is
+                // measured from this QR; a reused one keeps counting.
                 if (data != null)
                 {
+                    if (data.returnResponse != returnQr)
+                        data.requestsCount = 0;
                     data.returnResponse = returnQr;
                     data.SbpReturnStatus = SbpReturnStatus.QrTokenCreated;
-                    data.requestsCount = 0;
                 }
 
                 if (returnQr == null || returnQr.IsServerError || !returnQr.IsSuccess)
                     throw new Exception(returnQr?.GetErrorDescription());
-
-                var wait_window = default(WaitWindow);
 
                 if (!checkStatus && Settings.Default.print_on_receipt_printer)
                 {
@@ -488,6 +487,10 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
             }
             catch (Exception ex)
             {
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    wait_window?.Close();
+                });
                 var data = Storage.GetData(orderId.Value);
                 if (data != null)
                     data.SbpReturnStatus = SbpReturnStatus.Error;

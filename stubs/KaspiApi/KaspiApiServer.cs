@@ -139,7 +139,7 @@ namespace KaspiApi
         {
             var tradePoint = TradePointOf(deviceToken);
             if (tradePoint == null) return Fail("-1501", "Device not found");
-            if (amount <= 0) return Fail("990000028", "Wrong amount");
+            if (amount <= 0) return Fail("-99000028", "Wrong amount");
             var payment = new KaspiPayment { QrPaymentId = NewId(), QrToken = "kaspiqr-pay-" + Guid.NewGuid().ToString("N"), TradePointId = tradePoint, Amount = amount };
             lock (sync) payments.Add(payment);
             return Ok(new

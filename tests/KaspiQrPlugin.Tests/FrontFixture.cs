@@ -86,11 +86,17 @@ namespace KaspiQrPlugin.Tests
         public (Guid OrderId, string QrToken) PaidOrder(decimal sum)
         {
             var orderId = Front.CreateOrder(sum);
+            return (orderId, PayByQr(orderId));
+        }
+
+        /// <summary>Bills the order, scans and confirms its QR, waits until the poll timer closes it.</summary>
+        public string PayByQr(Guid orderId)
+        {
             var token = PrintBill(orderId);
             Kaspi.Scan(token, Phone);
             Kaspi.Confirm(token);
             WaitFor(() => Front.GetOrderById(orderId).Status == Brarovo.Front.Api.Data.Orders.OrderStatus.Closed);
-            return (orderId, token);
+            return token;
         }
 
         public bool HasMessage(string kind, string text)

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Exceptions;
+using Brarovo.Front.Api.KaspiSbpPlugin;
 using Brarovo.Front.Api.KaspiSbpPlugin.Properties;
 using Xunit;
 
@@ -70,7 +71,17 @@ namespace KaspiQrPlugin.Tests
         [Fact]
         public void J4_BackgroundCheck_PaysTheOrderOnceTheBankConfirms()
         {
+            // An open order whose payment the bank no longer knows: its status comes back with no
+            // data, the entry stays pending, and the entries after it are still checked.
+            var lostId = f.Front.CreateOrder(100);
+            var options = new QrPaymentBehaviorOptions { StatusPollingInterval = 1, QrCodeScanWaitTimeout = 30, PaymentConfirmationTimeout = 30 };
+            var lost = new SbpData { orderId = lostId, sum = 100, response = new QrResponse { StatusCode = "0", Data = new QrData { QrPaymentId = "lost", QrPaymentBehaviorOptions = options } } };
+            KaspiSbpPlugin.Storage.AddData(lost);
+
             var (orderId, token) = f.PaidOrder(1000);
+            Assert.Equal(OrderStatusEnum.NEW, lost.status);
+            f.Front.AddPayment(lostId, "Наличные", 100);
+            f.Front.PayOrder(lostId);
             var order = f.Front.GetOrderById(orderId);
             var kaspi = Assert.Single(order.Payments);
             Assert.Equal("KaspiSbp", kaspi.Type.Name);
@@ -79,6 +90,13 @@ namespace KaspiQrPlugin.Tests
             Assert.Equal("Processed", f.Operation("GetSbpPaymentStatus", orderId));
             Assert.True(f.HasMessage("notification", $"Заказ {order.Number} оплачен"));
             Assert.Contains(token, f.Front.TryGetOrderExternalDataByKey(order, "KaspiSbp"));
+
+            // A delivery order is billed at its full sum; the Kaspi payment set is what the QR was for.
+            var deliveryId = f.Front.CreateOrder(900, delivery: true);
+            f.Front.AddPayment(deliveryId, "Наличные", 300);
+            var deliveryToken = f.PayByQr(deliveryId);
+            Assert.Equal(900, f.Kaspi.Payment(deliveryToken).Amount);
+            Assert.Equal(900, Assert.Single(f.Front.GetOrderById(deliveryId).Payments).Sum);
         }
 
         [Fact]
@@ -170,7 +188,9 @@ namespace KaspiQrPlugin.Tests
             var above = Task.Run(() => f.Front.PrintReturnCheque(orderId, "KaspiSbp", 1500));
             FrontFixture.WaitFor(() => ReturnQrPrinted(printed) != null);
             f.Kaspi.Scan(ReturnQrPrinted(printed), FrontFixture.Phone);
-            Assert.True(above.Wait(TimeSpan.FromSeconds(30)));
+            var refused = Assert.Throws<AggregateException>(() => above.Wait(TimeSpan.FromSeconds(30)));
+            Assert.IsType<PaymentActionFailedException>(refused.InnerException);
+            Assert.Contains("Ошибка: Доступная сумма для возврата: 1000", f.Front.ViewManager.Popups);
             Assert.Equal(1000, f.Kaspi.Payment(token).Available);
 
             f.Front.PrintReturnCheque(orderId, "KaspiSbp", 400);
