@@ -552,7 +552,6 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     }
                     PluginContext.Log.Info($"orderId {orderId} update status {OrderStatusEnum.CANCELED}");
                     data.status = OrderStatusEnum.CANCELED;
-                    data.SbpReturnStatus = SbpReturnStatus.Completed;
                     Storage.Save();
                 }
             }
