@@ -42,10 +42,19 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
             {
                 stream.Write(bytes, 0, bytes.Length);
             }
-            using (var response = request.GetResponse())
-            using (var reader = new StreamReader(response.GetResponseStream()))
+            try
             {
-                reader.ReadToEnd();
+                using (var response = request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    reader.ReadToEnd();
+                }
+            }
+            catch (WebException ex)
+            {
+                // An error answer's body is left unread: disposing it frees the connection.
+                ex.Response?.Dispose();
+                throw;
             }
         }
     }

@@ -219,8 +219,10 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                 var stream = ex.Response?.GetResponseStream();
                 if(stream != null)
                 {
-                    var resp = new StreamReader(stream)
-                    .ReadToEnd();
+                    string resp;
+                    using (ex.Response)
+                    using (var reader = new StreamReader(stream))
+                        resp = reader.ReadToEnd();
                     PluginContext.Log.Info(resp);
                     return null;
                 }
