@@ -12,7 +12,7 @@ using System.Linq;
 
 namespace Brarovo.Front.Api.KaspiQrPlugin
 {
-    using KaspiQrPlugin = Brarovo.Front.Api.KaspiSbpPlugin.KaspiSbpPlugin;
+    using KaspiSbpPlugin = Brarovo.Front.Api.KaspiSbpPlugin.KaspiSbpPlugin;
 
     /// <summary>
     /// Only BeforeDoChequeAction does work: it refunds the QR payment when a cheque belongs to a
@@ -60,13 +60,13 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
 
                 // The payment is matched by payment type name, so renaming the type stops refunds.
                 // Only the first matching card payment is used.
-                var kaspiPayment = chequeTask.CardPayments.FirstOrDefault(x => x.Name == KaspiQrPlugin.PaymentType.Name);
+                var kaspiPayment = chequeTask.CardPayments.FirstOrDefault(x => x.Name == KaspiSbpPlugin.PaymentType.Name);
 
                 if (kaspiPayment == null) return null;
 
                 // The refund amount is this cheque's QR payment sum, which may be less than the
                 // past order's total.
-                KaspiQrPlugin.ReturnPastOrder(chequeExtensions.PastOrderId.Value, kaspiPayment.Sum);
+                KaspiSbpPlugin.ReturnPastOrder(chequeExtensions.PastOrderId.Value, kaspiPayment.Sum);
                 return null;
             }
             catch (Exception exception)

@@ -398,7 +398,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
 
                 if (!checkStatus && Settings.Default.print_on_receipt_printer)
                 {
-                    PintQr(printer, returnQr);
+                    PrintQr(printer, returnQr);
                 }
 
                 Storage.Save();
@@ -464,7 +464,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
 
                 if (state.Data.Status == QrReturnState.CustomerIdentityObtained)
                 {
-                    CheckReturnState(sum, orderId, data, returnQr);
+                    CompleteReturn(sum, orderId, data, returnQr);
 
                     return;
                 }
@@ -526,7 +526,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         /// Without a printer from the host, the receipt cheque printer is used. When none is
         /// available, printing is skipped with a warning and the refund still goes on.
         /// </summary>
-        private static void PintQr(IReceiptPrinter printer, CancelResponse returnQr)
+        private static void PrintQr(IReceiptPrinter printer, CancelResponse returnQr)
         {
             var doc = new XElement("doc");
             var before_qr_return_element = new XElement(Settings.Default.before_qr_size);
@@ -548,7 +548,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                 var printer_queue = PluginContext.Operations.TryGetReceiptChequePrinter(false);
                 if (printer_queue == null)
                 {
-                    _logger.Warn("Receipt printer is null", null, nameof(PintQr));
+                    _logger.Warn("Receipt printer is null", null, nameof(PrintQr));
                     return;
                 }
                 PluginContext.Operations.Print(printer_queue, doc, false);
@@ -601,14 +601,14 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
 
                 if (Settings.Default.print_on_receipt_printer)
                 {
-                    PintQr(printer, returnQr);
+                    PrintQr(printer, returnQr);
                 }
 
                 Helper.Show(returnQr.Data.QrToken, sum);
 
-                // GetState polls without a wait window and with no way to cancel, until the
+                // PollReturnState polls without a wait window and with no way to cancel, until the
                 // customer is identified, a final error occurs, or the scan timeout is reached.
-                var state = GetState(data, returnQr);
+                var state = PollReturnState(data, returnQr);
 
                 // An unidentified customer just returns, keeping the stored status from polling,
                 // so the host sees no exception for a timeout here.
@@ -617,7 +617,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
 
                 if (state.Data.Status == QrReturnState.CustomerIdentityObtained)
                 {
-                    CheckReturnState(sum, orderId, data, returnQr);
+                    CompleteReturn(sum, orderId, data, returnQr);
 
                     return;
                 }
@@ -659,18 +659,18 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         /// directly by the stored payment id. The refund is refused when the requested sum exceeds
         /// the amount still available for return.
         /// </summary>
-        private static void CheckReturnState(decimal sum, Guid? orderId, SbpData data, CancelResponse returnQr)
+        private static void CompleteReturn(decimal sum, Guid? orderId, SbpData data, CancelResponse returnQr)
         {
             data.SbpReturnStatus = SbpReturnStatus.CustomerIdentityObtained;
             var operations = SBP.GetOperations(new OperationsRequest { QrReturnId = returnQr.Data.QrReturnId, DeviceToken = Settings.Default.device_token });
             var op = operations?.Data?.FirstOrDefault(x => x.QrPaymentId == data.response.Data.QrPaymentId);
             OperationDetailedResponse details = null;
 
-            var QrPaymentId = op?.QrPaymentId;
-            if (QrPaymentId == null)
+            var qrPaymentId = op?.QrPaymentId;
+            if (qrPaymentId == null)
             {
-                QrPaymentId = data.response.Data.QrPaymentId;
-                details = SBP.GetDetailedOperation(QrPaymentId);
+                qrPaymentId = data.response.Data.QrPaymentId;
+                details = SBP.GetDetailedOperation(qrPaymentId);
 
                 if (details?.Data == null)
                 {
@@ -696,7 +696,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
             {
                 Amount = sum,
                 DeviceToken = Settings.Default.device_token,
-                QrPaymentId = QrPaymentId,
+                QrPaymentId = qrPaymentId,
                 QrReturnId = returnQr.Data.QrReturnId
             });
 
@@ -706,7 +706,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
             {
                 data.SbpReturnStatus = SbpReturnStatus.Completed;
                 PluginContext.Operations.AddNotificationMessage($"Возврат на сумму {sum} успешно проведен", paymentSystemName);
-                _logger.InfoOrder($"Update status {OrderStatusEnum.CANCELED}", orderId, nameof(CheckReturnState));
+                _logger.InfoOrder($"Update status {OrderStatusEnum.CANCELED}", orderId, nameof(CompleteReturn));
                 data.status = OrderStatusEnum.CANCELED;
             }
             else
@@ -722,13 +722,13 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         /// Same polling rules as in BasicReturn, but with no cancel flag, so the loop ends only on
         /// identification, a final error, the scan timeout or an exception.
         /// </summary>
-        private static StateReturnResponse GetState(SbpData data, CancelResponse returnQr)
+        private static StateReturnResponse PollReturnState(SbpData data, CancelResponse returnQr)
         {
             var state = default(StateReturnResponse);
 
             var maxCreatedRequestsCount = returnQr.Data.QrReturnBehaviorOptions.QrCodeScanWaitTimeout / returnQr.Data.QrReturnBehaviorOptions.QrCodeScanEventPollingInterval;
 
-            _logger.InfoOrder($"maxCreatedRequestsCount: {maxCreatedRequestsCount}, wait for each request is {returnQr.Data.QrReturnBehaviorOptions.QrCodeScanEventPollingInterval} seconds", data.orderId, nameof(GetState));
+            _logger.InfoOrder($"maxCreatedRequestsCount: {maxCreatedRequestsCount}, wait for each request is {returnQr.Data.QrReturnBehaviorOptions.QrCodeScanEventPollingInterval} seconds", data.orderId, nameof(PollReturnState));
 
             do
             {

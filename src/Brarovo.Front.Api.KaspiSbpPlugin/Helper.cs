@@ -66,7 +66,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
 
                 if (Settings.Default.qr_display_type == 2)
                 {
-                    Bitmap qrBitmap = null;
+                    Bitmap logoBitmap = null;
                     FileStream logo = null;
 
                     try
@@ -78,11 +78,11 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                         logo = new FileStream(
                             Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location) +
                             "\\Kaspi.png", FileMode.Open, FileAccess.Read);
-                        qrBitmap = new Bitmap(logo);
+                        logoBitmap = new Bitmap(logo);
 
-                        var thisCoolBitmap = qrCd.GetGraphic(30, Color.Black, Color.White, qrBitmap, 20, 30, false);
-                        thisCoolBitmap.Save(qrBitmapStream, ImageFormat.Png);
-                        thisCoolBitmap.Dispose();
+                        var qrWithLogo = qrCd.GetGraphic(30, Color.Black, Color.White, logoBitmap, 20, 30, false);
+                        qrWithLogo.Save(qrBitmapStream, ImageFormat.Png);
+                        qrWithLogo.Dispose();
 
                         var byteImage = qrBitmapStream.ToArray();
                         CustomerQr.Show(Settings.Default.before_qr_text, sum, byteImage, paymentMethods);
@@ -95,7 +95,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     finally
                     {
                         logo?.Close();
-                        qrBitmap?.Dispose();
+                        logoBitmap?.Dispose();
                     }
 
                     try

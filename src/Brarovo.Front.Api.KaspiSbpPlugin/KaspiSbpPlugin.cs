@@ -331,19 +331,19 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                                     // Payments already on a delivery order are removed before the
                                     // Kaspi payment is set, so the bank-confirmed sum is the only
                                     // payment left when the order is paid.
-                                    var o = order as IDeliveryOrder;
-                                    if (o != null && order.Payments.Count > 0)
+                                    var deliveryOrder = order as IDeliveryOrder;
+                                    if (deliveryOrder != null && order.Payments.Count > 0)
                                     {
-                                        foreach (var payment in o.Payments)
+                                        foreach (var payment in deliveryOrder.Payments)
                                         {
                                             try
                                             {
                                                 PluginContext.Log.Info("DeletePaymentItem " + payment.Type.Name);
-                                                PluginContext.Operations.DeletePaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(o.Id), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                                                PluginContext.Operations.DeletePaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(deliveryOrder.Id), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
                                             }
                                             catch (EntityAlreadyInUseException ex)
                                             {
-                                                PluginContext.Log.Warn($"orderId {o.Id} {ex.Message}");
+                                                PluginContext.Log.Warn($"orderId {deliveryOrder.Id} {ex.Message}");
                                                 PluginContext.Operations.AddWarningMessage("Заказ заблокирован, для добавления оплаты необходимо выйти из режима заказа", paymentProcessor.PaymentSystemName);
                                             }
                                             catch (Exception e)
@@ -466,21 +466,21 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     Storage.Save();
                 }
 
-                IOrder o = PluginContext.Operations.GetOrderById(orderId);
-                decimal p = GetSum(o);
+                IOrder order = PluginContext.Operations.GetOrderById(orderId);
+                decimal amount = GetSum(order);
 
                 // Delivery orders are billed at their full result sum, ignoring the amount worked
                 // out by GetSum.
-                if (o is IDeliveryOrder)
-                    p = (o as IDeliveryOrder).ResultSum;
+                if (order is IDeliveryOrder)
+                    amount = (order as IDeliveryOrder).ResultSum;
 
                 // Nothing to pay means no QR and no stored entry.
-                if (p == decimal.Zero)
+                if (amount == decimal.Zero)
                 {
                     return null;
                 }
 
-                QrResponse qr = SBP.GetQr(p);
+                QrResponse qr = SBP.GetQr(amount);
                 if (qr?.Data == null)
                 {
                     PluginContext.Log.Error("SBP QRCodeGenerationError");
@@ -507,10 +507,10 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
                     }
                     doc.Add(after_qr);
 
-                    KaspiQrPlugin.Helper.Show(qr.Data.QrToken, p, qr.Data.PaymentMethods);
-                    // The stored sum is the amount p the QR was created for, which is what the
+                    KaspiQrPlugin.Helper.Show(qr.Data.QrToken, amount, qr.Data.PaymentMethods);
+                    // The stored sum is the amount the QR was created for, which is what the
                     // guest pays and what the Kaspi payment is set to.
-                    Storage.AddData(new SbpData { orderId = orderId, response = qr, sum = p });
+                    Storage.AddData(new SbpData { orderId = orderId, response = qr, sum = amount });
                     Storage.Save();
 
                     if (Properties.Settings.Default.print_on_receipt_printer)
@@ -581,22 +581,22 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
         /// </summary>
         public static void SetType(IPaymentType type, Guid orderId, decimal sum, decimal min, decimal max, IOperationService operations)
         {
-            var o = PluginContext.Operations.GetOrderById(orderId);
+            var order = PluginContext.Operations.GetOrderById(orderId);
             var edit = operations.CreateEditSession();
 
-            var pay = o.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
+            var pay = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
 
             if (pay != null)
             {
                 if (sum == 0)
                 {
                     PluginContext.Log.InfoFormat("Delete type {0}", pay.Type.Name);
-                    edit.DeletePaymentItem(pay, o);
+                    edit.DeletePaymentItem(pay, order);
                 }
                 else
                 {
                     PluginContext.Log.InfoFormat("Change type {0}", pay.Type.Name);
-                    edit.ChangePaymentItemSum(sum, min, max, pay, o);
+                    edit.ChangePaymentItemSum(sum, min, max, pay, order);
                 }
                 operations.SubmitChanges(edit, operations.AuthenticateByPin("PIN_PLACEHOLDER"));
                 return;
@@ -605,7 +605,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
             if (sum != 0)
             {
                 PluginContext.Log.InfoFormat("add type {0}", type.Name);
-                edit.AddPaymentItem(sum, null, type, o, null);
+                edit.AddPaymentItem(sum, null, type, order, null);
                 operations.SubmitChanges(edit, operations.AuthenticateByPin("PIN_PLACEHOLDER"));
             }
         }

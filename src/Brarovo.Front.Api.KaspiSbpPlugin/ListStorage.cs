@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
             storage.Save();
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             storage.RemoveAllData();
         }

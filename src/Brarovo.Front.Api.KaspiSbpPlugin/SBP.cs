@@ -170,11 +170,11 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
             {
                 // Trimming both sides keeps exactly one slash at the join, e.g. "…/v01/" with
                 // "/qr/create" gives "…/v01/qr/create".
-                string baseUrl = Settings.Default.base_url.TrimEnd('/')+"/"+path.TrimStart('/');
+                string url = Settings.Default.base_url.TrimEnd('/')+"/"+path.TrimStart('/');
                 // The device token can appear in query strings and bodies, so every logged URL,
                 // request and response passes through the mask first.
-                PluginContext.Log.Info(MaskToken(baseUrl));
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(baseUrl);
+                PluginContext.Log.Info(MaskToken(url));
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = method;
 
                 if (!string.IsNullOrWhiteSpace(Settings.Default.api_key))
