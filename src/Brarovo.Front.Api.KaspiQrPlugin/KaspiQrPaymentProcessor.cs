@@ -20,7 +20,6 @@ using System.Windows;
 using System.Linq;
 using Document = Brarovo.Front.Api.Data.Print.Document;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 
 namespace Brarovo.Front.Api.KaspiQrPlugin
 {
@@ -51,19 +50,15 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         public bool CanPaySilently(decimal sum, Guid? orderId, Guid paymentTypeId, IPaymentDataContext context)
         {
             var data = Storage.GetData(orderId.GetValueOrDefault());
-            _logger.InfoOrder("CanPaySilently stored data: " + (data == null ? "null" : Newtonsoft.Json.JsonConvert.SerializeObject(data)), orderId, nameof(CanPaySilently));
+            _logger.InfoOrder("CanPaySilently stored data: " + (data == null ? "null" : JsonConvert.SerializeObject(data)), orderId, nameof(CanPaySilently));
             // Silent payment is offered only for a stored table-service record; an unknown order
             // or a quick-service one returns false. A missing order id is looked up as Guid.Empty.
             var result = data?.fastfood == false;
             if (result)
             {
                 _logger.InfoOrder("CanPaySilently return True", orderId, nameof(CanPaySilently));
-                return result;
             }
-            else
-            {
-                return result;
-            }
+            return result;
         }
 
         public void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
@@ -344,7 +339,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                 return;
             }
 
-            _logger.InfoOrder("PaySilently stored data: " + Newtonsoft.Json.JsonConvert.SerializeObject(data), order, nameof(PaySilently));
+            _logger.InfoOrder("PaySilently stored data: " + JsonConvert.SerializeObject(data), order, nameof(PaySilently));
             // PluginContext.Operations stands in for the operation service, and a null view
             // manager is passed. Pay does not use either one itself.
             Pay(sum, order, paymentItem, transactionId, pointOfSale, cashier, PluginContext.Operations, printer, null, context);
@@ -714,8 +709,6 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
                 data.SbpReturnStatus = SbpReturnStatus.Error;
                 throw new PaymentActionFailedException("Операция отменена. " + response.GetErrorDescription());
             }
-
-            return;
         }
 
         /// <summary>

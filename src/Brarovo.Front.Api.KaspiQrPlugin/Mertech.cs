@@ -84,8 +84,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         {
             try
             {
-                byte[] bytes = new byte[] { 0x02, 0xF0, 0x03, 0x43, 0x4C, 0x53, 0x03 };
-                Send(bytes);
+                Send(new byte[] { 0x02, 0xF0, 0x03, 0x43, 0x4C, 0x53, 0x03 });
             }
             catch (Exception exception)
             {

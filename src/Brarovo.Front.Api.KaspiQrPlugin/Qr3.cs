@@ -1,7 +1,6 @@
 using Brarovo.Front.Api.KaspiQrPlugin.Logger;
 using Properties = Brarovo.Front.Api.KaspiSbpPlugin.Properties;
 using System;
-using System.Collections.Generic;
 using System.IO.Ports;
 using System.Text;
 using System.Threading.Tasks;
@@ -71,13 +70,8 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         {
             try
             {
-                List<byte> bytes = new List<byte>();
-
                 // For example, a qr of "abc" is sent as "[QR]abc\r\n", which is 9 bytes.
-                var qrStringBytes = Encoding.UTF8.GetBytes($"[QR]{qr}" + "\r\n");
-                bytes.AddRange(qrStringBytes);
-
-                Send(bytes.ToArray());
+                Send(Encoding.UTF8.GetBytes($"[QR]{qr}" + "\r\n"));
             }
             catch (Exception exception)
             {
@@ -89,12 +83,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         {
             try
             {
-                List<byte> bytes = new List<byte>();
-
-                var commandBytes = Encoding.UTF8.GetBytes("[V]" + "\r\n");
-                bytes.AddRange(commandBytes);
-
-                Send(bytes.ToArray());
+                Send(Encoding.UTF8.GetBytes("[V]" + "\r\n"));
             }
             catch (Exception exception)
             {
@@ -106,12 +95,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         {
             try
             {
-                List<byte> bytes = new List<byte>();
-
-                var commandBytes = Encoding.UTF8.GetBytes("[CQ]" + "\r\n");
-                bytes.AddRange(commandBytes);
-
-                Send(bytes.ToArray());
+                Send(Encoding.UTF8.GetBytes("[CQ]" + "\r\n"));
             }
             catch (Exception exception)
             {
@@ -123,12 +107,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin
         {
             try
             {
-                List<byte> bytes = new List<byte>();
-
-                var commandBytes = Encoding.UTF8.GetBytes("[OFF]" + "\r\n");
-                bytes.AddRange(commandBytes);
-
-                Send(bytes.ToArray());
+                Send(Encoding.UTF8.GetBytes("[OFF]" + "\r\n"));
             }
             catch (Exception exception)
             {

@@ -98,8 +98,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
 
                 if (data.status == OrderStatusEnum.PAID)
                 {
-                    var newPin = "<pin>";
-                    operationService.ChangePaymentItemSum(data.sum, data.sum, data.sum, paymentItem, order, operationService.AuthenticateByPin(newPin));
+                    operationService.ChangePaymentItemSum(data.sum, data.sum, data.sum, paymentItem, order, operationService.AuthenticateByPin("<pin>"));
                 }
 
 

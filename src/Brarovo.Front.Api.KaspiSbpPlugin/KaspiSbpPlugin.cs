@@ -42,8 +42,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
         {
             get
             {
-                var paymentTypes = PluginContext.Operations.GetActivePaymentTypes("KaspiSbp");
-                return paymentTypes?.FirstOrDefault();
+                return PluginContext.Operations.GetActivePaymentTypes("KaspiSbp")?.FirstOrDefault();
             }
         }
 

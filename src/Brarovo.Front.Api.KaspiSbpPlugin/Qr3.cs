@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO.Ports;
 using System.Text;
 using System.Threading.Tasks;
@@ -39,10 +38,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
         {
             try
             {
-                var arr = new List<byte>();
-
-                arr.AddRange(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
-                Send(arr.ToArray());
+                Send(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
             }
             catch (Exception e)
             {
@@ -54,10 +50,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
         {
             try
             {
-                var arr = new List<byte>();
-
-                arr.AddRange(Encoding.UTF8.GetBytes("[V]\r\n"));
-                Send(arr.ToArray());
+                Send(Encoding.UTF8.GetBytes("[V]\r\n"));
             }
             catch (Exception e)
             {
@@ -69,10 +62,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
         {
             try
             {
-                var arr = new List<byte>();
-
-                arr.AddRange(Encoding.UTF8.GetBytes("[CQ]\r\n"));
-                Send(arr.ToArray());
+                Send(Encoding.UTF8.GetBytes("[CQ]\r\n"));
             }
             catch (Exception e)
             {
@@ -84,10 +74,7 @@ namespace Brarovo.Front.Api.KaspiSbpPlugin
         {
             try
             {
-                var arr = new List<byte>();
-
-                arr.AddRange(Encoding.UTF8.GetBytes("[OFF]\r\n"));
-                Send(arr.ToArray());
+                Send(Encoding.UTF8.GetBytes("[OFF]\r\n"));
             }
             catch (Exception e)
             {

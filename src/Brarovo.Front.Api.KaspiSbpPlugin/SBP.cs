@@ -6,7 +6,6 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace Brarovo.Front.Api.KaspiSbpPlugin
 {

@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.ConstrainedExecution;
-using System.Security.Cryptography;
 using Newtonsoft.Json;
 
 namespace Brarovo.Front.Api.KaspiSbpPlugin

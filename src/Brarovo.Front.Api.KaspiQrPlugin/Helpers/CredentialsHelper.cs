@@ -10,8 +10,7 @@ namespace Brarovo.Front.Api.KaspiQrPlugin.Helpers
         {
             // Signs in by the fixed PIN on every call and hands the resulting credentials to the
             // caller.
-            var credentials = PluginContext.Operations.AuthenticateByPin(Pin);
-            return credentials;
+            return PluginContext.Operations.AuthenticateByPin(Pin);
         }
     }
 }
